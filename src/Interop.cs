@@ -185,6 +185,18 @@ namespace WMonitorXLib {
 		public virtual extern void Start2([In] int idle_time);
 		[MethodImplAttribute(MethodImplOptions.InternalCall), DispId(7)]
 		public virtual extern void Start3([In] int keyModifier, [In] int key, out int pID);
+		public virtual extern event _IWMonitorXEvents_WEventEventHandler WEvent;
+		public virtual extern event _IWMonitorXEvents_WEventHotkeyEventHandler WEventHotkey;
+	}
+
+	[ComImport, Guid("CDBEF6D7-0FFB-4330-AA62-14B0C11DDA3E"), CoClass(typeof(WMonitorXClass))]
+	public interface WMonitorX : IWMonitorX, _IWMonitorXEvents_Event {
+	}
+
+	[ComEventInterface(typeof(_IWMonitorXEvents), typeof(_IWMonitorXEvents_EventProvider)), TypeLibType(TypeLibTypeFlags.FHidden), ComVisible(false)]
+	public interface _IWMonitorXEvents_Event {
+		event _IWMonitorXEvents_WEventEventHandler WEvent;
+		event _IWMonitorXEvents_WEventHotkeyEventHandler WEventHotkey;
 	}
 
 	/// <summary>
