@@ -72,7 +72,7 @@ public class MonitorTests : IDisposable {
 		Assert.NotEqual(first, second);
 		events.WEvent += Handler("w");
 		events.WEventHotkey += (hwnd, x, y, id) => raised.Add($"h {hwnd} {x} {y} {id}");
-		Send("hotkey 2 67 7 1 1", "hotkey 2 66 7 4 5");
+		Send("hotkey 1 66 7 1 1", "hotkey 2 67 7 1 1", "hotkey 2 66 7 4 5");
 		Assert.Equal($"h 7 4 5 {second}", Next());
 	}
 
