@@ -24,18 +24,18 @@ namespace WMonitorXLib {
 		/// A sink carries only one of the two delegates, so a callback for the other event is
 		/// ignored.
 		/// </summary>
-		public void WEvent(int a, int b, int c, int d, int e) {
+		public void WEvent(int hwnd, int x1, int y1, int x2, int y2) {
 			// Forward the call to the client sink.
 			if (m_WEventDelegate != null) {
-				m_WEventDelegate(a,b,c,d,e);
+				m_WEventDelegate(hwnd,x1,y1,x2,y2);
 				return;
 			}
 		}
 		public _IWMonitorXEvents_WEventHotkeyEventHandler m_WEventHotkeyDelegate;
-		public void WEventHotkey(int a, int b, int c, int d) {
+		public void WEventHotkey(int hwnd, int x, int y, int id) {
 			// Forward the call to the client sink.
 			if (m_WEventHotkeyDelegate != null) {
-				m_WEventHotkeyDelegate(a,b,c,d);
+				m_WEventHotkeyDelegate(hwnd,x,y,id);
 				return;
 			}
 		}
