@@ -52,11 +52,9 @@ namespace WMonitorXLib {
 		private ArrayList m_aEventSinkHelpers;
 		private IConnectionPoint m_ConnectionPoint;
 		private void Init() {
-			IConnectionPoint connectionPoint = null;
 			// This IID must match the Guid on _IWMonitorXEvents, or no connection point is found.
 			Guid eventsIid = new Guid("BB283CBF-EB78-4438-BC3A-7563ED7FEDBF");
-			m_ConnectionPointContainer.FindConnectionPoint(ref eventsIid, out connectionPoint);
-			m_ConnectionPoint = connectionPoint;
+			m_ConnectionPointContainer.FindConnectionPoint(ref eventsIid, out m_ConnectionPoint);
 			m_aEventSinkHelpers = new ArrayList();
 		}
 		public void add_WEvent(_IWMonitorXEvents_WEventEventHandler handler) {
@@ -68,11 +66,9 @@ namespace WMonitorXLib {
 				// Each handler gets its own sink and cookie, so one Unadvise detaches exactly that
 				// handler.
 				_IWMonitorXEvents_SinkHelper sinkHelper = new _IWMonitorXEvents_SinkHelper();
-				int cookie = 0;
 				// Advise runs before the delegate is assigned. A callback that arrives in that gap
 				// finds a null delegate and is dropped.
-				m_ConnectionPoint.Advise(sinkHelper, out cookie);
-				sinkHelper.m_dwCookie = cookie;
+				m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
 				sinkHelper.m_WEventDelegate = handler;
 				m_aEventSinkHelpers.Add(sinkHelper);
 			}
@@ -111,9 +107,7 @@ namespace WMonitorXLib {
 					Init();
 				}
 				_IWMonitorXEvents_SinkHelper sinkHelper = new _IWMonitorXEvents_SinkHelper();
-				int cookie = 0;
-				m_ConnectionPoint.Advise(sinkHelper, out cookie);
-				sinkHelper.m_dwCookie = cookie;
+				m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
 				sinkHelper.m_WEventHotkeyDelegate = handler;
 				m_aEventSinkHelpers.Add(sinkHelper);
 			}
@@ -144,7 +138,7 @@ namespace WMonitorXLib {
 		}
 		public void Dispose() {
 			typeof(object).GetMethod("Finalize", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(this, null);
-			System.GC.SuppressFinalize(this);
+			GC.SuppressFinalize(this);
 		}
 	}
 
